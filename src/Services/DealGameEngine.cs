@@ -112,7 +112,7 @@ public sealed class DealGameEngine
     #region Current game snapshot
 
     public DateTime StartedUtc { get; private set; } = DateTime.UtcNow;
-    public GamePhase Phase { get; private set; } = GamePhase.SelectContestantCase;
+    public GamePhase Phase { get; private set; } = GamePhase.Idle;
     public GameOutcome Outcome { get; private set; } = GameOutcome.InProgress;
 
     public int CurrentRound { get; private set; } = 1;
@@ -1045,11 +1045,11 @@ public sealed class DealGameEngine
             totalCases: Cases.Count,
             currentRound: CurrentRound,
             personality: BankerPersonality,
-            lastRevealedAmount: LastRevealedAmount,
+            lastOpenedAmount: LastRevealedAmount,
             boardTopPrize: BoardTopPrize,
             wildcardMultiplier: WildcardMultiplier,
-            openingBoardExpectedValue: RoundStartExpectedValue,
-            showFullBankerOffer: showFullBankerOffer);
+            previousRoundExpectedValue: RoundStartExpectedValue,
+            applyDramaticProveoutBoost: showFullBankerOffer);
 
         SuggestedBankerOffer = result.SuggestedOffer;
         CurrentBankerOffer = result.SuggestedOffer;

@@ -79,8 +79,8 @@ namespace DealOrNoDeal.Services
 
         /// <summary>Phases where a resume is meaningful (all active game phases).</summary>
         public bool IsRecoverablePhase(GamePhase phase) =>
-            phase is GamePhase.ApplicationDraw or GamePhase.CaseSelection or GamePhase.GameOn
-                or GamePhase.OpeningCases or GamePhase.BankerOffer or GamePhase.Proveout
+            phase is GamePhase.CaseStaged or GamePhase.CaseSelection or GamePhase.BankerCalling
+                or GamePhase.OpeningCases or GamePhase.BankerOffer or GamePhase.FinalTwoDecision or GamePhase.Proveout
                 or GamePhase.ProveoutOffer;
 
         /// <summary>True when a valid, recoverable checkpoint exists on disk.</summary>

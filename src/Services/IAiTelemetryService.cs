@@ -23,4 +23,5 @@ public interface IAiTelemetryService
     /// Returns and deletes finished games; in-progress ones are included only on request.
     /// </summary>
     List<AiGameTelemetryDocument> ReadAndConsumeForAi(bool includeInProgress = false);
+    void WaitForPendingWrites(int timeoutMs = 3000);
 }

@@ -349,7 +349,7 @@ public partial class GameHostViewModel : ObservableObject
         NormalizeContestantName();
 
         // Purge AI telemetry files older than 30 days.
-        _aiTelemetry?.PurgeExpiredFiles(olderThanDays: 30);
+        _aiTelemetry?.PurgeExpiredFiles(retentionDays: 30);
 
         // Pending reveal and intro animations are cancelled before the engine restarts, so nothing
         // from the previous game keeps playing.
@@ -439,7 +439,7 @@ public partial class GameHostViewModel : ObservableObject
         {
             // Final safety net: persist the exact live state again on exit.
             AutoSaveIfEnabled();
-            _recovery?.SaveCheckpoint(_engine, SelectedSceneOverride, immediate: true);
+            _recovery?.SaveCheckpoint(_engine, SelectedSceneOverride, isCleanExit: true);
         }
 
         // Give any in-flight background checkpoint / telemetry write a moment to land
@@ -541,9 +541,9 @@ public partial class GameHostViewModel : ObservableObject
     [RelayCommand]
     private void ReleaseOpeningScreen()
     {
-        // The intro releases into the draw scene only while the contestant's case is still being
-        // chosen. Audio is re-synced because intro visibility changed.
-        _audienceVm.ReleaseOpeningIntro(_sound, releaseIntoDrawScene: _engine.Phase == GamePhase.SelectContestantCase);
+        // The "Pick Your Case" cue plays only while the contestant's case is still being chosen.
+        // Audio is re-synced because intro visibility changed.
+        _audienceVm.ReleaseOpeningIntro(_sound, playChooseCaseCue: _engine.Phase == GamePhase.SelectContestantCase);
         _sound.SyncGameAudioState(_engine.Phase, _audienceVm.EffectiveScene, _audienceVm.IsOpeningIntroVisible);
         _aiTelemetry?.WriteProgress(_engine);
         _notify("Fading out Opening Screen to live Game Board...");
@@ -664,7 +664,7 @@ public partial class GameHostViewModel : ObservableObject
     [RelayCommand]
     private void KeepContestantCase()
     {
-        if (_engine.ResolveFinalTwo(takeOtherCase: false))
+        if (_engine.ResolveFinalTwo(swapCase: false))
         {
             SaveGameNow();
             _notify($"Kept Case #{_engine.ContestantCaseNumber}! Won {CurrencyFormatter.Format(_engine.FinalPayout.GetValueOrDefault(), _engine.CurrencySymbol)}!");
@@ -674,7 +674,7 @@ public partial class GameHostViewModel : ObservableObject
     [RelayCommand]
     private void SwapToOtherCase()
     {
-        if (_engine.ResolveFinalTwo(takeOtherCase: true))
+        if (_engine.ResolveFinalTwo(swapCase: true))
         {
             SaveGameNow();
             _notify($"Swapped cases! Won {CurrencyFormatter.Format(_engine.FinalPayout.GetValueOrDefault(), _engine.CurrencySymbol)}!");
