@@ -120,7 +120,7 @@ public partial class App : Application
                 msg => mainVm?.Notify(msg),
                 onHistoryChanged: () => { },
                 recovery: recovery,
-                telemetry: telemetry);
+                aiTelemetry: telemetry);
             _gameHostVm = gameHostVm;
 
             var drawVm = new ContestantDrawViewModel(db, displayManager, audienceVm, sound, settings,
@@ -136,8 +136,8 @@ public partial class App : Application
 
             var editorVm = new PrizeBoardEditorViewModel(db,
                 notify: msg => mainVm?.Notify(msg),
-                onPresetSaved: presetId => gameHostVm.ReloadPresets(presetId),
-                onStartGame: preset =>
+                onPresetsChanged: presetId => gameHostVm.ReloadPresets(presetId),
+                onLaunchPreset: preset =>
                 {
                     gameHostVm.LaunchWithPreset(preset);
                     mainVm?.NavigateToHost();
@@ -147,7 +147,7 @@ public partial class App : Application
                 notify: msg => mainVm?.Notify(msg));
 
             var historyVm = new HistoryViewModel(db,
-                onLoadSaved: record =>
+                onResumeGame: record =>
                 {
                     gameHostVm.LoadSavedGame(record);
                     mainVm?.NavigateToHost();
@@ -155,7 +155,7 @@ public partial class App : Application
                 notify: msg => mainVm?.Notify(msg));
 
             var settingsVm = new SettingsViewModel(db, settings,
-                onSettingsSaved: updated =>
+                onSettingsApplied: updated =>
                 {
                     gameHostVm.ApplySettings(updated);
                     drawVm.ApplySettings(updated);
@@ -163,13 +163,13 @@ public partial class App : Application
                     sound.Volume = updated.SoundVolume;
                 },
                 notify: msg => mainVm?.Notify(msg),
-                onCheckForUpdates: () => RunUpdateCheckAsync(db, settings, isManual: true, aboutVm, msg => mainVm?.Notify(msg)));
+                checkForUpdatesAsync: () => RunUpdateCheckAsync(db, settings, isManual: true, aboutVm, msg => mainVm?.Notify(msg)));
 
             var helpVm = new HelpViewModel();
             // The callback reads aboutVm when it runs, not when the lambda is created, so it sees
             // the instance assigned here. The same applies to the Settings callback above.
             aboutVm = new AboutViewModel(
-                onCheckForUpdates: () => RunUpdateCheckAsync(db, settings, isManual: true, aboutVm, msg => mainVm?.Notify(msg)));
+                checkForUpdatesAsync: () => RunUpdateCheckAsync(db, settings, isManual: true, aboutVm, msg => mainVm?.Notify(msg)));
 
             mainVm = new MainViewModel(displayManager, settings, gameHostVm, drawVm, editorVm, castVm, historyVm, settingsVm, helpVm, aboutVm);
 
