@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Lyracist.Shared;
+using Selvavel.Shared;
 
 namespace DealOrNoDeal.ViewModels;
 
