@@ -21,7 +21,7 @@ public static class NameFormatting
         var chars = word.ToLowerInvariant().ToCharArray();
         for (int i = 0; i < chars.Length; i++)
         {
-            bool startsPart = i == 0 || chars[i - 1] is '\'' or '-' || (i == 2 && chars[0] == 'm' && chars[1] == 'c' && chars.Length > 3);
+            bool startsPart = i == 0 || chars[i - 1] is '\'' or '-' || (i == 2 && char.ToLowerInvariant(chars[0]) == 'm' && chars[1] == 'c' && chars.Length > 3);
             if (startsPart) chars[i] = char.ToUpperInvariant(chars[i]);
         }
         return new string(chars);
