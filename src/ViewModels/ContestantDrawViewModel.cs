@@ -248,9 +248,9 @@ public partial class ContestantDrawViewModel : ObservableObject
     private void SendWinnerToGame()
     {
         if (_winner == null) return;
-        if (_isGameActive())
+        if (_isGameActive() && MessageBox.Show($"A game is on the Host Console. Send {_winner.Name} there as the next contestant?", "Deal or No Deal",
+                MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
         {
-            _notify("A game is in progress. Finish it or start a New Game before sending the next contestant.");
             return;
         }
         string name = _winner.Name;
