@@ -141,7 +141,9 @@ public sealed class DealDisplayManager : IDisposable, IRotationRenderer
 
     private void OpenWindow(DisplayMonitorItem monitor)
     {
-        var window = new AudienceWindow { DataContext = _audienceVm, MonitorDeviceName = monitor.DeviceName };
+        // Opened without taking focus, so the host console keeps its keys (F9).
+        var window = new AudienceWindow { DataContext = _audienceVm, MonitorDeviceName = monitor.DeviceName, ShowActivated = false };
+        var hostWindow = Application.Current.Windows.OfType<Window>().FirstOrDefault(w => w.IsActive);
         PlaceOn(window, monitor, 0);
         // Covers every close: the host's close button, CloseAll, toggling and app shutdown.
         window.Closed += (_, _) =>
@@ -151,8 +153,10 @@ public sealed class DealDisplayManager : IDisposable, IRotationRenderer
         };
         _windows[monitor.DeviceName] = window;
         window.Show();
-        // Maximizing fills the monitor the window was placed on.
+        // Maximizing fills the monitor the window was placed on. Windows activates a window it
+        // maximizes, so the window that had focus gets it back.
         window.WindowState = WindowState.Maximized;
+        hostWindow?.Activate();
         DisplayStateChanged?.Invoke(this, EventArgs.Empty);
     }
 
