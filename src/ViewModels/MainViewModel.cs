@@ -108,6 +108,9 @@ public partial class MainViewModel : ObservableObject
                 ? $"Audience Display opened on {monitorCount} {(monitorCount == 1 ? "monitor" : "monitors")}." 
                 : "No monitors detected.");
         }
+        // The top bar button flips itself when clicked; when the value did not change (a web cast
+        // still running, or no monitor found) it is sent again so the button shows it.
+        OnPropertyChanged(nameof(IsAudienceDisplayOpen));
     }
 
     [RelayCommand]
