@@ -163,7 +163,7 @@ public sealed class DealSoundService : IDealSoundService, IDisposable
 
     public void PlayTopPrizeEliminated()
     {
-        PlayOptionalAudio("groan", "GroanCue", () => GenerateToneSequence(
+        PlayOptionalAudio("groan", "TopPrizeGroanCue", () => GenerateToneSequence(
         [
             (293.66, 140, 0.40),
             (261.63, 140, 0.40),

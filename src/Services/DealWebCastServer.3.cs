@@ -182,7 +182,7 @@ function resetForFriend() {
 }
 
 document.getElementById('nameInput').addEventListener('keydown', e => {
-  if (e.key === 'Enter') submitEntry();
+  if (e.key === 'Enter' && !document.getElementById('submitBtn').disabled) submitEntry();
 });
 loadInfo();
 setInterval(loadInfo, 4000);

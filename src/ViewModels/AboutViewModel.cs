@@ -66,7 +66,8 @@ public partial class AboutViewModel : ObservableObject
         // This is cleared before the await, so a second invocation during the check returns at the
         // guard above.
         CanCheckForUpdates = false;
-        UpdateStatusText = "Checking updates.example for updates...";
+        const string checkingText = "Checking updates.example for updates...";
+        UpdateStatusText = checkingText;
         try
         {
             await _checkForUpdatesAsync();
@@ -74,8 +75,10 @@ public partial class AboutViewModel : ObservableObject
         finally
         {
             // finally re-enables checking even if the delegate throws. The exception still
-            // propagates, and the status text is left as set.
+            // propagates. A status the delegate did not replace with an outcome is cleared.
             CanCheckForUpdates = true;
+            if (UpdateStatusText == checkingText)
+                UpdateStatusText = string.Empty;
         }
     }
 }

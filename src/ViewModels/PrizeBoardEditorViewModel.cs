@@ -188,8 +188,8 @@ public partial class PrizeBoardEditorViewModel : ObservableObject
             return;
         }
         // Remove from expensive/top slots to preserve proportional low-value floor
-        EditableSlots.RemoveAt(EditableSlots.Count - 1);
-        EditableSlots.RemoveAt(EditableSlots.Count - 1);
+        EditableSlots.Remove(EditableSlots.MaxBy(r => r.Amount)!);
+        EditableSlots.Remove(EditableSlots.MaxBy(r => r.Amount)!);
         ReindexAndSortSlots();
         EditRoundScheduleText = string.Join(", ", PrizeBoardPreset.BuildDefaultRoundSchedule(EditableSlots.Count));
     }
