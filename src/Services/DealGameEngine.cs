@@ -182,12 +182,12 @@ public sealed class DealGameEngine
             int round = Math.Max(1, CurrentRound);
             // Example: unopened 10 and 100 plus 1000 opened this round average to 370. Cases
             // opened in earlier rounds are left out.
-            var ev = Cases
+            var amounts = Cases
                 .Where(c => !c.IsOpened || (c.OpenedInRound ?? round) >= round)
                 .Select(c => c.Amount)
                 .ToList();
             // Unlike RecalculateExpectedValue, this average is not rounded to cents.
-            return ev.Count > 0 ? ev.Average() : CurrentExpectedValue;
+            return amounts.Count > 0 ? amounts.Average() : CurrentExpectedValue;
         }
     }
 
@@ -252,25 +252,25 @@ public sealed class DealGameEngine
         // Otherwise fall back to a Fisher-Yates shuffled assignment. The lower half of the
         // sorted prizes is tagged Low, the upper half High.
         int halfPoint = PrizeSlotDefinitions.Count / 2;
-        var tierInterleaved = new List<(PrizeSlotDefinition Slot, PrizeTier Tier)>(PrizeSlotDefinitions.Count);
+        var tieredSlots = new List<(PrizeSlotDefinition Slot, PrizeTier Tier)>(PrizeSlotDefinitions.Count);
         for (int i = 0; i < PrizeSlotDefinitions.Count; i++)
         {
             // With an odd count the middle prize is High. Example: 5 slots give halfPoint 2, so
             // indexes 0–1 are Low and 2–4 are High.
             var tier = i < halfPoint ? PrizeTier.Low : PrizeTier.High;
-            tierInterleaved.Add((PrizeSlotDefinitions[i], tier));
+            tieredSlots.Add((PrizeSlotDefinitions[i], tier));
         }
 
         // A manual mapping is used only when it has exactly one entry per slot; any other size
         // falls back to the shuffle.
         if (manualCaseAmounts is not null && manualCaseAmounts.Count == PrizeSlotDefinitions.Count)
         {
-            var remaining = new List<(PrizeSlotDefinition Slot, PrizeTier Tier)>(tierInterleaved);
+            var remaining = new List<(PrizeSlotDefinition Slot, PrizeTier Tier)>(tieredSlots);
             Cases = new List<CaseSnapshot>();
             for (int i = 1; i <= PrizeSlotDefinitions.Count; i++)
             {
                 // A case number missing from the mapping takes the lowest prize still unassigned.
-                decimal desired = manualCaseAmounts.TryGetValue(i, out var after) ? after : remaining[0].Slot.Amount;
+                decimal desired = manualCaseAmounts.TryGetValue(i, out var mappedAmount) ? mappedAmount : remaining[0].Slot.Amount;
                 // Each prize is consumed once, so duplicate amounts in the mapping match
                 // successive copies. An amount with no remaining match takes the lowest one left.
                 // Every prize is therefore placed exactly once.
@@ -290,13 +290,13 @@ public sealed class DealGameEngine
         else
         {
             // Fisher-Yates with a CSPRNG.
-            for (int i = tierInterleaved.Count - 1; i > 0; i--)
+            for (int i = tieredSlots.Count - 1; i > 0; i--)
             {
                 // The upper bound is exclusive, so j falls in 0..i as Fisher-Yates requires.
                 int j = RandomNumberGenerator.GetInt32(i + 1);
-                (tierInterleaved[i], tierInterleaved[j]) = (tierInterleaved[j], tierInterleaved[i]);
+                (tieredSlots[i], tieredSlots[j]) = (tieredSlots[j], tieredSlots[i]);
             }
-            Cases = tierInterleaved.Select((entry, idx) => new CaseSnapshot
+            Cases = tieredSlots.Select((entry, idx) => new CaseSnapshot
             {
                 CaseNumber = idx + 1,
                 Amount = entry.Slot.Amount,
@@ -550,7 +550,7 @@ public sealed class DealGameEngine
         {
             // Proveout mode: keep opening cases to show what each offer would have been.
             CasesRemainingToOpenThisRound = Math.Max(0, CasesRemainingToOpenThisRound - 1);
-            bool proveoutMidHandoffOffer = false;
+            bool triggeredProveoutOffer = false;
 
             // All closed cases have been shown, so Proveout ends.
             if (UnopenedCasesCount == 0)
@@ -571,7 +571,7 @@ public sealed class DealGameEngine
                 decimal offeredAmount = CurrentBankerOffer ?? 0m;
                 decimal ev = CurrentExpectedValue;
                 Phase = GamePhase.ProveoutOffer;
-                proveoutMidHandoffOffer = true;
+                triggeredProveoutOffer = true;
 
                 OfferHistory.Add(new BankerOfferRecord
                 {
@@ -597,7 +597,7 @@ public sealed class DealGameEngine
 
             CaseOpened?.Invoke(this, new CaseRevealEventArgs(
                 target.CaseNumber, target.Amount, target.CustomLabel, CurrencySymbol, target.Tier,
-                isTopPrize, target.IsContestantCase, false, proveoutMidHandoffOffer));
+                isTopPrize, target.IsContestantCase, false, triggeredProveoutOffer));
             OnStateChanged();
             return true;
         }
