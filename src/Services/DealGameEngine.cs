@@ -569,7 +569,6 @@ public sealed class DealGameEngine
                 // so surface a "what-if" offer.
                 PrepareBankerOfferCalculation();
                 decimal offeredAmount = CurrentBankerOffer ?? 0m;
-                decimal ev = CurrentExpectedValue;
                 Phase = GamePhase.ProveoutOffer;
                 triggeredProveoutOffer = true;
 
@@ -579,7 +578,7 @@ public sealed class DealGameEngine
                     CasesRemaining = UnopenedCasesCount,
                     SuggestedAmount = SuggestedBankerOffer ?? offeredAmount,
                     ActualAmount = offeredAmount,
-                    ExpectedValue = ev,
+                    ExpectedValue = CurrentExpectedValue,
                     BankerMessage = CurrentBankerMessage,
                     Decision = "WHAT IF",
                     TimestampUtc = DateTime.UtcNow
@@ -1167,7 +1166,7 @@ public sealed class DealGameEngine
             ? OfferHistory.Max(o => o.ActualAmount)
             : CurrentBankerOffer;
 
-        var record = new SavedGameRecord
+        return new SavedGameRecord
         {
             Id = SavedGameId ?? 0,
             SaveTitle = title,
@@ -1195,7 +1194,6 @@ public sealed class DealGameEngine
                     ? DateTime.UtcNow
                     : null
         };
-        return record;
     }
 
     /// <summary>Deserialize a persisted snapshot envelope back into a GameSnapshot using the engine's serializer options.</summary>
