@@ -63,7 +63,7 @@ public static class BankerEngine
                 offerMul = ApplyDramaticProveoutBoost(offerMul, remainingAmounts, topPrizeMul);
 
             // This guard is needed because decimal division by a zero EV throws.
-            double odMul = ev > 0 ? (double)(offerMul / ev) * 100 : 0;
+            double generosityMul = ev > 0 ? (double)(offerMul / ev) * 100 : 0;
             string msgMul = BuildBankerMessage(remainingAmounts, maxRemaining, topPrizeMul, lastOpenedAmount, currentRound, personality);
             return new BankerCalculationResult(
                 offerMul,
@@ -71,7 +71,7 @@ public static class BankerEngine
                 Math.Round(root, 2),
                 minRemaining,
                 maxRemaining,
-                Math.Round(odMul, 1),
+                Math.Round(generosityMul, 1),
                 msgMul);
         }
 
@@ -114,7 +114,7 @@ public static class BankerEngine
         if (applyDramaticProveoutBoost)
             offer = ApplyDramaticProveoutBoost(offer, remainingAmounts, topPrize);
 
-        double od = ev > 0 ? (double)(offer / ev) * 100 : fraction * 100;
+        double generosity = ev > 0 ? (double)(offer / ev) * 100 : fraction * 100;
         string msgDefault = BuildBankerMessage(remainingAmounts, maxRemaining, topPrize, lastOpenedAmount, currentRound, personality);
 
         return new BankerCalculationResult(
@@ -123,7 +123,7 @@ public static class BankerEngine
             Math.Round(root, 2),
             minRemaining,
             maxRemaining,
-            Math.Round(od, 1),
+            Math.Round(generosity, 1),
             msgDefault);
     }
 
@@ -244,7 +244,7 @@ public static class BankerEngine
         if (topStillAlive && round >= 4)
             return "The grand prize is STILL on the board! I'm putting serious money up to buy your case.";
 
-        var generic = personality switch
+        return personality switch
         {
             BankerPersonality.Stingy => "You'll have to earn every dollar tonight. Take it or keep opening cases!",
             BankerPersonality.Generous => "I'm feeling generous tonight — walk away a guaranteed winner right now!",
@@ -256,7 +256,5 @@ public static class BankerEngine
                 ? "Strong board so far. Will you play it safe or risk it for the top prize?"
                 : "The board is tightening up. Deal... or No Deal?",
         };
-
-        return generic;
     }
 }
