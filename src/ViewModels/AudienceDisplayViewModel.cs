@@ -225,14 +225,14 @@ public partial class AudienceDisplayViewModel : ObservableObject
         IsOpeningIntroFadingOut = false;
         sound?.StopOpeningIntro();
 
-        string mysteryName = contestantName?.Trim() ?? string.Empty;
-        string primeFragment = string.IsNullOrWhiteSpace(topPrizeFormatted)
+        string cleanName = contestantName?.Trim() ?? string.Empty;
+        string topPrizeFragment = string.IsNullOrWhiteSpace(topPrizeFormatted)
             ? string.Empty
             : $"  •  TOP PRIZE {topPrizeFormatted}";
 
-        OpeningIntroSubtitle = !string.IsNullOrWhiteSpace(mysteryName)
-            ? $"NOW PLAYING: {mysteryName.ToUpperInvariant()}{primeFragment}"
-            : $"PICK YOUR PERSONAL CASE{primeFragment}";
+        OpeningIntroSubtitle = !string.IsNullOrWhiteSpace(cleanName)
+            ? $"NOW PLAYING: {cleanName.ToUpperInvariant()}{topPrizeFragment}"
+            : $"PICK YOUR PERSONAL CASE{topPrizeFragment}";
 
         string cleanHost = hostName?.Trim() ?? string.Empty;
         OpeningIntroHostLine = string.IsNullOrWhiteSpace(cleanHost) ? string.Empty : $"🎙️ HOSTED BY  {cleanHost}";
@@ -922,20 +922,20 @@ public partial class AudienceDisplayViewModel : ObservableObject
         // only when its block is shown.
         if (IsOpeningIntroVisible)
         {
-            string primeFragment = ShowPreGameTopPrizeBlock && !string.IsNullOrWhiteSpace(PreGameTopPrizeFormatted)
+            string topPrizeFragment = ShowPreGameTopPrizeBlock && !string.IsNullOrWhiteSpace(PreGameTopPrizeFormatted)
                 ? $"  •  TOP PRIZE {PreGameTopPrizeFormatted}"
                 : string.Empty;
 
             OpeningIntroSubtitle = !string.IsNullOrWhiteSpace(ContestantName)
-                ? $"NOW PLAYING: {ContestantName.ToUpperInvariant()}{primeFragment}"
-                : $"PICK YOUR PERSONAL CASE{primeFragment}";
+                ? $"NOW PLAYING: {ContestantName.ToUpperInvariant()}{topPrizeFragment}"
+                : $"PICK YOUR PERSONAL CASE{topPrizeFragment}";
             OpeningIntroHostLine = PhotoHostLine;
             ShowOpeningIntroHostLine = ShowPhotoHostLine;
         }
 
         if (engine.Outcome == GameOutcome.DealAccepted && engine.ContestantCase != null)
         {
-            string paysOut = engine.ContestantCase.IsOpened
+            string caseLine = engine.ContestantCase.IsOpened
                 ? $"Your Case #{engine.ContestantCase.CaseNumber} held {CurrencyFormatter.FormatWithLabel(engine.ContestantCase.Amount, engine.ContestantCase.CustomLabel, engine.CurrencySymbol)}"
                 : $"Your Case #{engine.ContestantCase.CaseNumber} is still sealed!";
             if (engine.ContestantCase.IsOpened && engine.FinalPayout.HasValue)
@@ -948,11 +948,11 @@ public partial class AudienceDisplayViewModel : ObservableObject
                     : versus < 0
                         ? $"The Banker came out ahead by {CurrencyFormatter.FormatOffer(Math.Abs(versus), engine.CurrencySymbol)}."
                         : "An exact dead heat with the Banker!";
-                ResultSubtext = $"{paysOut}\n{versusText}";
+                ResultSubtext = $"{caseLine}\n{versusText}";
             }
             else
             {
-                ResultSubtext = paysOut;
+                ResultSubtext = caseLine;
             }
         }
         else if (engine.ContestantCase != null)
