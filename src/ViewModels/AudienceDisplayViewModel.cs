@@ -402,8 +402,7 @@ public partial class AudienceDisplayViewModel : ObservableObject
 
         var cts = new CancellationTokenSource();
         _revealCts = cts;
-        var token = cts.Token;
-        _ = RunRevealTimelineAsync(args, sound, token);
+        _ = RunRevealTimelineAsync(args, sound, cts.Token);
     }
 
     /// <summary>
