@@ -360,8 +360,8 @@ public partial class GameHostViewModel : ObservableObject
         _engine.StartNewGame(preset, ContestantName, _settings.HostName, _settings.VenueName, _settings.BankerPersonality);
         _engine.DramaticProveoutOffers = _settings.DramaticProveoutOffers;
 
-        var caseAmountStr = CurrencyFormatter.Format(preset.TopPrize, _engine.CurrencySymbol);
-        _audienceVm.StartOpeningIntro(_engine.ContestantName, caseAmountStr, _settings.HostName, _sound);
+        var topPrizeFormatted = CurrencyFormatter.Format(preset.TopPrize, _engine.CurrencySymbol);
+        _audienceVm.StartOpeningIntro(_engine.ContestantName, topPrizeFormatted, _settings.HostName, _sound);
 
         _notify($"Started new {preset.CaseCount}-case game ({preset.Name}). Opening Screen held on Audience TV — click 'Release Opening Screen' (or pick a case) when ready!");
         AutoSaveIfEnabled();
@@ -644,8 +644,8 @@ public partial class GameHostViewModel : ObservableObject
     [RelayCommand]
     private void RejectDeal()
     {
-        bool swapped = _engine.RejectDeal(_settings.AllowSwapAtFinalTwo);
-        if (swapped)
+        bool rejected = _engine.RejectDeal(_settings.AllowSwapAtFinalTwo);
+        if (rejected)
         {
             // If No Deal ended the game, it is saved in full like other endings. Otherwise only
             // the quiet autosave runs.
