@@ -285,8 +285,7 @@ public partial class GameHostViewModel : ObservableObject
 
         // If the target id is missing, the default preset is used, then the first preset. An empty
         // table leaves SelectedPreset null.
-        var match = AvailablePresets.FirstOrDefault(p => p.Id == targetId) ?? AvailablePresets.FirstOrDefault(p => p.IsDefault) ?? AvailablePresets.FirstOrDefault();
-        SelectedPreset = match;
+        SelectedPreset = AvailablePresets.FirstOrDefault(p => p.Id == targetId) ?? AvailablePresets.FirstOrDefault(p => p.IsDefault) ?? AvailablePresets.FirstOrDefault();
     }
 
     private System.Windows.Threading.DispatcherTimer? _volumeSaveTimer;
@@ -349,7 +348,7 @@ public partial class GameHostViewModel : ObservableObject
         NormalizeContestantName();
 
         // Purge AI telemetry files older than 30 days.
-        _aiTelemetry?.PurgeExpiredFiles(retentionDays: 30);
+        _aiTelemetry?.PurgeExpiredFiles(retentionDays: AiTelemetryService.DefaultRetentionDays);
 
         // Pending reveal and intro animations are cancelled before the engine restarts, so nothing
         // from the previous game keeps playing.
