@@ -444,39 +444,36 @@ public sealed class DealSoundService : IDealSoundService, IDisposable
         var mp3Bytes = ReadBundledAsset($"assets/{cueBaseName}.mp3");
         if (mp3Bytes is not null && mp3Bytes.Length > 0)
         {
-            var cachedName = _cachedFiles.GetOrAdd($"{cacheKey}_mp3", _ =>
+            return _cachedFiles.GetOrAdd($"{cacheKey}_mp3", _ =>
             {
                 Directory.CreateDirectory(_cacheDir);
                 var path = Path.Combine(_cacheDir, $"{cueBaseName}.mp3");
                 File.WriteAllBytes(path, mp3Bytes);
                 return path;
             });
-            return cachedName;
         }
 
         var wavBytes = ReadBundledAsset($"assets/{cueBaseName}.wav");
         if (wavBytes is not null && wavBytes.Length > 0)
         {
-            var cachedName = _cachedFiles.GetOrAdd($"{cacheKey}_wav", _ =>
+            return _cachedFiles.GetOrAdd($"{cacheKey}_wav", _ =>
             {
                 Directory.CreateDirectory(_cacheDir);
                 var path = Path.Combine(_cacheDir, $"{cueBaseName}.wav");
                 File.WriteAllBytes(path, wavBytes);
                 return path;
             });
-            return cachedName;
         }
 
         if (fallbackWavFactory is not null)
         {
-            var cachedName = _cachedFiles.GetOrAdd($"{cacheKey}_synth", _ =>
+            return _cachedFiles.GetOrAdd($"{cacheKey}_synth", _ =>
             {
                 Directory.CreateDirectory(_cacheDir);
                 var path = Path.Combine(_cacheDir, $"{cacheKey}_synth.wav");
                 File.WriteAllBytes(path, fallbackWavFactory());
                 return path;
             });
-            return cachedName;
         }
 
         return null;
