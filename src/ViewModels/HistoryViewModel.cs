@@ -19,34 +19,34 @@ public partial class HistoryViewModel : ObservableObject
     public ObservableCollection<BankerOfferRecord> SelectedGameOffers { get; } = new();
     public ObservableCollection<GameEventEntry> SelectedGameEvents { get; } = new();
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private SavedGameRecord? _selectedGame;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private string _searchQuery = string.Empty;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private int _filterIndex;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private string _selectedNotes = string.Empty;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private int _totalCompletedGames;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private int _inProgressSaves;
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private string _biggestPayoutText = "$0";
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private string _totalPayoutsText = "$0";
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private string _topWinnerName = "—";
 
-    [ObservablePropertyAttribute]
+    [ObservableProperty]
     private string _dealsRatioText = "0 Deals / 0 To End";
 
     public HistoryViewModel(IDealDatabaseService db, Action<SavedGameRecord> onResumeGame, Action<string> notify)
