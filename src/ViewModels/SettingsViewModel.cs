@@ -92,7 +92,7 @@ public partial class SettingsViewModel : ObservableObject
     /// </summary>
     public bool HasVenueLogo => !string.IsNullOrWhiteSpace(VenueLogoPath) && File.Exists(VenueLogoPath);
 
-    public BitmapImage? VenueLogoPreview => AudienceDisplayViewModel.LoadVenueLogoAssets(VenueLogoPath).Item1;
+    public BitmapImage? VenueLogoPreview => AudienceDisplayViewModel.LoadVenueLogoAssets(VenueLogoPath).Bitmap;
 
     public SettingsViewModel(IDealDatabaseService db, DealSettings settings, Action<DealSettings> onSettingsApplied, Action<string> notify, Func<Task>? checkForUpdatesAsync = null)
     {
@@ -236,8 +236,7 @@ public partial class SettingsViewModel : ObservableObject
         // Opening the folder is best effort, and any failure is swallowed.
         try
         {
-            var dbPath = _db.DatabasePath;
-            var dir = Path.GetDirectoryName(dbPath);
+            var dir = Path.GetDirectoryName(_db.DatabasePath);
             // This folder is opened only if it already exists. It is never created.
             if (!string.IsNullOrWhiteSpace(dir) && Directory.Exists(dir))
                 Process.Start(new ProcessStartInfo { FileName = dir, UseShellExecute = true });
