@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.Input;
 using DealOrNoDeal.Models;
 using DealOrNoDeal.Services;
 using Selvavel.Shared;
-using DealManager = DealOrNoDeal.Services.DealDisplayManager;
 namespace DealOrNoDeal.ViewModels;
 public partial class DisplayCastViewModel : ObservableObject
 {
@@ -214,7 +213,7 @@ public partial class DisplayCastViewModel : ObservableObject
         WebCastMjpegUrl = _displayManager.WebCastMjpegUrl;
         // The QR code is rebuilt on every refresh while the server runs. It is null when stopped,
         // so the view clears it.
-        WebCastQrImage = IsWebCastRunning ? DealManager.GenerateQrCodeImage(WebCastBoardUrl) : null;
+        WebCastQrImage = IsWebCastRunning ? DealDisplayManager.GenerateQrCodeImage(WebCastBoardUrl) : null;
         IsChromecastActive = _displayManager.IsChromecastActive;
         // While a cast is live, this banner replaces any scan or connect message on every status
         // refresh.
