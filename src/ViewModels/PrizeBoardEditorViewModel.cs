@@ -49,10 +49,9 @@ public partial class PrizeBoardEditorViewModel : ObservableObject
         Presets.Clear();
         foreach (var p in list) Presets.Add(p);
 
-        var selected = Presets.FirstOrDefault(p => p.Id == target)
+        SelectedPreset = Presets.FirstOrDefault(p => p.Id == target)
             ?? Presets.FirstOrDefault(p => p.IsDefault)
             ?? Presets.FirstOrDefault();
-        SelectedPreset = selected;
     }
 
     partial void OnSelectedPresetChanged(PrizeBoardPreset? value)
@@ -285,7 +284,7 @@ public partial class PrizeBoardEditorViewModel : ObservableObject
             .ToList();
 
         var schedule = ParseSchedule(EditRoundScheduleText, slots.Count);
-        var preset = new PrizeBoardPreset
+        return new PrizeBoardPreset
         {
             Id = asNewCopy ? 0 : SelectedPreset?.Id ?? 0,
             Name = string.IsNullOrWhiteSpace(EditName) ? "Custom Board" : EditName.Trim(),
@@ -296,7 +295,6 @@ public partial class PrizeBoardEditorViewModel : ObservableObject
             Slots = slots,
             RoundSchedule = schedule
         };
-        return preset;
     }
 
     private static List<int> ParseSchedule(string? text, int caseCount)
