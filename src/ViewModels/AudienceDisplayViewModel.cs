@@ -823,17 +823,17 @@ public partial class AudienceDisplayViewModel : ObservableObject
             : CurrencyFormatter.FormatOffer(0m, engine.CurrencySymbol);
         BankerMessage = engine.CurrentBankerMessage;
 
-        var acceptedOffers = engine.OfferHistory.Where(o => !string.Equals(o.Decision, "Pending", StringComparison.OrdinalIgnoreCase)).ToList();
+        var decidedOffers = engine.OfferHistory.Where(o => !string.Equals(o.Decision, "Pending", StringComparison.OrdinalIgnoreCase)).ToList();
         // In ProveoutOffer a trailing "WHAT IF" entry is left out of the offer strip while that
         // phase is showing.
-        if (engine.Phase == GamePhase.ProveoutOffer && acceptedOffers.Count > 0 && string.Equals(acceptedOffers[^1].Decision, "WHAT IF", StringComparison.OrdinalIgnoreCase))
+        if (engine.Phase == GamePhase.ProveoutOffer && decidedOffers.Count > 0 && string.Equals(decidedOffers[^1].Decision, "WHAT IF", StringComparison.OrdinalIgnoreCase))
         {
-            acceptedOffers.RemoveAt(acceptedOffers.Count - 1);
+            decidedOffers.RemoveAt(decidedOffers.Count - 1);
         }
-        decimal maxOfferAmount = acceptedOffers.Count > 0 ? acceptedOffers.Max(o => o.ActualAmount) : 0m;
+        decimal maxOfferAmount = decidedOffers.Count > 0 ? decidedOffers.Max(o => o.ActualAmount) : 0m;
         
         PreviousOffers.Clear();
-        foreach (var offer in acceptedOffers)
+        foreach (var offer in decidedOffers)
         {
             bool isDeal = string.Equals(offer.Decision, "DEAL", StringComparison.OrdinalIgnoreCase);
             bool isWhatIf = string.Equals(offer.Decision, "WHAT IF", StringComparison.OrdinalIgnoreCase);
@@ -846,7 +846,7 @@ public partial class AudienceDisplayViewModel : ObservableObject
                 Decision = offer.Decision,
                 IsDealAccepted = isDeal,
                 IsWhatIf = isWhatIf,
-                IsHighestOffer = acceptedOffers.Count > 1 && offer.ActualAmount == maxOfferAmount
+                IsHighestOffer = decidedOffers.Count > 1 && offer.ActualAmount == maxOfferAmount
             });
         }
         HasPreviousOffers = PreviousOffers.Count > 0;
