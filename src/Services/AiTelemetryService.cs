@@ -96,10 +96,10 @@ public sealed class AiTelemetryService : IAiTelemetryService
     public const int DefaultRetentionDays = 30;
 
     /// <summary>
-    /// The same options are used for reading, where case-insensitive names matter; enums are
-    /// written as names.
+    /// Used for writing and reading, where case-insensitive names matter; enums are written as
+    /// names.
     /// </summary>
-    private static readonly JsonSerializerOptions WriteJsonOptions = new()
+    private static readonly JsonSerializerOptions JsonOptions = new()
     {
         WriteIndented = true,
         PropertyNameCaseInsensitive = true,
@@ -263,7 +263,7 @@ public sealed class AiTelemetryService : IAiTelemetryService
                     try
                     {
                         var raw = File.ReadAllText(filePath);
-                        var doc = JsonSerializer.Deserialize<AiGameTelemetryDocument>(raw, WriteJsonOptions);
+                        var doc = JsonSerializer.Deserialize<AiGameTelemetryDocument>(raw, JsonOptions);
                         if (doc is null)
                         {
                             continue;
@@ -358,7 +358,7 @@ public sealed class AiTelemetryService : IAiTelemetryService
                 // Write to a temp file, force it to disk, then rename it over the target so
                 // readers see either the old or the new full document.
                 var tmpPath = path + ".tmp";
-                var bytes = JsonSerializer.SerializeToUtf8Bytes(doc, WriteJsonOptions);
+                var bytes = JsonSerializer.SerializeToUtf8Bytes(doc, JsonOptions);
                 using (var fs = new FileStream(tmpPath, FileMode.Create, FileAccess.Write, FileShare.None, bufferSize: 4096, useAsync: false))
                 {
                     fs.Write(bytes, 0, bytes.Length);
